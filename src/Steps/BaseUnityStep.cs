@@ -1,0 +1,15 @@
+using Mono.Cecil;
+using Mono.Linker.Steps;
+
+namespace AlreTro.Steps
+{
+	/// <summary>
+	/// Base for steps that run against a UnityLinkContext; the Context cast throws if the step is
+	/// given any other context type.
+	/// </summary>
+	public abstract class BaseUnityStep : BaseStep
+	{
+		public UnityLinkContext Context { get { return (UnityLinkContext)base.Context; } }
+		public UnityAnnotationStore Annotations { get { return Context.Annotations; } }
+	}
+}
