@@ -1,0 +1,10 @@
+namespace AlreTro
+{
+	public static class Program
+	{
+		static int Main(string[] args)
+		{
+			return new UnityDriver(args).RunDriver();
+		}
+	}
+}
