@@ -17,7 +17,8 @@ namespace Unity.IL2CPP
 					return true;
 				try
 				{
-					var definition = baseType.Resolve();
+					// A base type already swept from its module is still a definition, not to be resolved.
+					var definition = baseType.GetElementType() as TypeDefinition ?? baseType.Resolve();
 					baseType = definition == null ? null : definition.BaseType;
 				}
 				catch (AssemblyResolutionException)

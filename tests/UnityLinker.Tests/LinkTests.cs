@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -19,7 +20,7 @@ namespace Lib
 		public string Unused() { return ""u""; }
 		public void NotCalled() {}
 	}
-	public class NeverUsed { public void M() {} }
+	public class NeverUsed { public Unused.U u; }
 }";
 
 		const string App = @"
@@ -36,10 +37,12 @@ class Program
 		public void LinksAnExecutableAndWhatItReaches()
 		{
 			var linker = new Linker();
-			linker.Compile("lib/Lib.dll", Lib);
+			linker.Compile("lib/Unused.dll", "namespace Unused { public class U {} }");
+			linker.Compile("lib/Lib.dll", Lib, "lib/Unused.dll");
 			linker.Compile("App.exe", App, "lib/Lib.dll");
+			var whole = linker.Compile("Whole.dll", "public class W { void M() {} }");
 
-			var result = linker.Link("--include-assembly=App.exe");
+			var result = linker.Link("--include-assembly=App.exe,Whole.dll");
 
 			Assert.True(result.ExitCode == 0, result.Output);
 			Assert.Equal("impl3 hello", linker.Run("mono", "OUT/App.exe").Output.Trim());
@@ -48,6 +51,9 @@ class Program
 			Assert.Equal(new[] { "used" }, impl.Fields.Select(f => f.Name));
 			Assert.Contains("    Lib.NeverUsed\n", linker.Report);
 			Assert.Contains("        NotCalled()\n", linker.Report);
+			Assert.False(File.Exists(Path.Combine(linker.Out, "Unused.dll")));
+			Assert.Contains("Unused, Version=0.0.0.0", linker.Report);
+			Assert.Equal(File.ReadAllBytes(whole), File.ReadAllBytes(Path.Combine(linker.Out, "Whole.dll")));
 		}
 	}
 }
