@@ -15,7 +15,7 @@ namespace AlreTro
 		[HelpDetails("Folders to look for assemblies in")]
 		public static string[] SearchDirectory;
 
-		[HelpDetails("Steps to add to the pipeline: Type,Assembly, Type,Assembly:Step (before Step) or Step:Type,Assembly (after Step)")]
+		[HelpDetails("Steps to add: \"Type, Assembly\" at the end, \"Type, Assembly:Step\" before Step or \"Step:Type, Assembly\" after it")]
 		public static string[] CustomStep;
 
 		[HelpDetails("link.xml files whose assemblies, types and members are kept")]

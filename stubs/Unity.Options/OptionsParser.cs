@@ -1,7 +1,8 @@
 // Stand-in for Unity.Options (an option parser that no registry serves): sets the public static
 // fields of [ProgramOptions] classes from the command line, through Mono.Options. A field
 // SearchDirectory is the option --search-directory; a string[] takes comma-separated values and
-// may be repeated, a bool is a flag, an enum takes one of its names in any case.
+// may be repeated (a comma followed by a space stays in the value, as in "Type, Assembly"), a bool
+// is a flag, an enum takes one of its names in any case.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,7 +43,7 @@ namespace Unity.Options
 				if (type == typeof(bool))
 					options.Add(name, HelpFor(field), v => field.SetValue(null, v != null));
 				else if (type == typeof(string[]))
-					options.Add(name + "=", HelpFor(field), v => field.SetValue(null, ((string[])field.GetValue(null) ?? new string[0]).Concat(v.Split(',')).ToArray()));
+					options.Add(name + "=", HelpFor(field), v => field.SetValue(null, ((string[])field.GetValue(null) ?? new string[0]).Concat(Regex.Split(v, ",(?! )")).ToArray()));
 				else if (type.IsEnum)
 					options.Add(name + "=", HelpFor(field), v => field.SetValue(null, ParseEnum(type, name, v)));
 				else

@@ -33,6 +33,7 @@ namespace UnityLinker.Tests
 			var sourceFile = Path.Combine(Directory, Path.GetFileNameWithoutExtension(file) + ".cs");
 			File.WriteAllText(sourceFile, source);
 			var target = file.EndsWith(".exe") ? "exe" : "library";
+			System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Directory, file)));
 			var refs = string.Concat(references.Select(r => string.Format(" -r:\"{0}\"", Path.Combine(Directory, r))));
 			var result = Run("mcs", string.Format("-debug -unsafe -target:{0} -out:\"{1}\"{2} \"{3}\"", target, Path.Combine(Directory, file), refs, sourceFile));
 			if (result.ExitCode != 0)
