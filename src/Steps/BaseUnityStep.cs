@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
 using Mono.Cecil;
+using Mono.Linker;
 using Mono.Linker.Steps;
 
 namespace AlreTro.Steps
@@ -11,5 +14,13 @@ namespace AlreTro.Steps
 	{
 		public UnityLinkContext Context { get { return (UnityLinkContext)base.Context; } }
 		public UnityAnnotationStore Annotations { get { return Context.Annotations; } }
+
+		/// <summary>
+		/// The types of a Link assembly, nested ones included; none of any other assembly.
+		/// </summary>
+		protected IEnumerable<TypeDefinition> LinkedTypes(AssemblyDefinition assembly)
+		{
+			return Annotations.GetAction(assembly) == AssemblyAction.Link ? assembly.MainModule.GetTypes() : Enumerable.Empty<TypeDefinition>();
+		}
 	}
 }

@@ -1,6 +1,5 @@
 using System.Linq;
 using Mono.Cecil;
-using Mono.Linker;
 
 namespace AlreTro.Steps
 {
@@ -11,10 +10,7 @@ namespace AlreTro.Steps
 	{
 		protected override void ProcessAssembly(AssemblyDefinition assembly)
 		{
-			if (Annotations.GetAction(assembly) != AssemblyAction.Link)
-				return;
-
-			foreach (var type in assembly.MainModule.GetTypes())
+			foreach (var type in LinkedTypes(assembly))
 			{
 				foreach (var field in type.Fields.Where(f => f.FieldType.FullName == "System.IntPtr"))
 					Annotations.AddPreservedField(type, field);

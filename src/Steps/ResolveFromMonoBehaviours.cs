@@ -16,10 +16,7 @@ namespace AlreTro.Steps
 
 		protected override void ProcessAssembly(AssemblyDefinition assembly)
 		{
-			if (Annotations.GetAction(assembly) != AssemblyAction.Link)
-				return;
-
-			foreach (var type in assembly.MainModule.GetTypes())
+			foreach (var type in LinkedTypes(assembly))
 			{
 				if (!DerivesFromMonoBehaviour(type))
 					continue;

@@ -1,6 +1,5 @@
 using System.Linq;
 using Mono.Cecil;
-using Mono.Linker;
 
 namespace AlreTro.Steps
 {
@@ -13,10 +12,7 @@ namespace AlreTro.Steps
 	{
 		protected override void ProcessAssembly(AssemblyDefinition assembly)
 		{
-			if (Annotations.GetAction(assembly) != AssemblyAction.Link)
-				return;
-
-			foreach (var type in assembly.MainModule.GetTypes())
+			foreach (var type in LinkedTypes(assembly))
 			{
 				if (HasPreserveAttribute(type))
 					Annotations.Mark(type);

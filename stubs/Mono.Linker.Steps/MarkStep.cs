@@ -113,6 +113,9 @@ namespace Mono.Linker.Steps
 				MarkCustomAttributes(assembly);
 				foreach (var module in assembly.Modules)
 					MarkCustomAttributes(module);
+				// The entry point of a kept executable stays, even where the executable is only referenced.
+				if (assembly.EntryPoint != null)
+					MarkMethod(assembly.EntryPoint);
 			}
 			MarkType(type.BaseType);
 			MarkType(type.DeclaringType);
@@ -294,20 +297,13 @@ namespace Mono.Linker.Steps
 				MarkArgument(argument);
 
 			var type = ResolveTypeDefinition(attribute.AttributeType);
-			foreach (var named in attribute.Properties)
+			foreach (var named in attribute.Properties.Concat(attribute.Fields))
 			{
 				MarkArgument(named.Argument);
 				for (var declaring = type; declaring != null; declaring = ResolveTypeDefinition(declaring.BaseType))
 				{
 					foreach (var property in declaring.Properties.Where(p => p.Name == named.Name && p.SetMethod != null))
 						MarkMethod(property.SetMethod);
-				}
-			}
-			foreach (var named in attribute.Fields)
-			{
-				MarkArgument(named.Argument);
-				for (var declaring = type; declaring != null; declaring = ResolveTypeDefinition(declaring.BaseType))
-				{
 					foreach (var field in declaring.Fields.Where(f => f.Name == named.Name))
 						MarkField(field);
 				}

@@ -53,31 +53,12 @@ namespace Mono.Linker
 			var assemblies = I18nAssemblies.None;
 			foreach (var word in str.Split(','))
 			{
-				switch (word.Trim().ToLowerInvariant())
-				{
-					case "none":
-						break;
-					case "all":
-						assemblies |= I18nAssemblies.All;
-						break;
-					case "cjk":
-						assemblies |= I18nAssemblies.Base | I18nAssemblies.CJK;
-						break;
-					case "mideast":
-						assemblies |= I18nAssemblies.Base | I18nAssemblies.MidEast;
-						break;
-					case "other":
-						assemblies |= I18nAssemblies.Base | I18nAssemblies.Other;
-						break;
-					case "rare":
-						assemblies |= I18nAssemblies.Base | I18nAssemblies.Rare;
-						break;
-					case "west":
-						assemblies |= I18nAssemblies.Base | I18nAssemblies.West;
-						break;
-					default:
-						throw new ArgumentException(string.Format("Unknown I18N assemblies: {0}", word));
-				}
+				// Each word names one of the assemblies (with the I18N base), or all or none of them.
+				I18nAssemblies chosen;
+				if (!Enum.TryParse(word.Trim(), true, out chosen) || !Enum.IsDefined(typeof(I18nAssemblies), chosen) || chosen == I18nAssemblies.Base)
+					throw new ArgumentException(string.Format("Unknown I18N assemblies: {0}", word));
+				if (chosen != I18nAssemblies.None)
+					assemblies |= chosen | I18nAssemblies.Base;
 			}
 			return assemblies;
 		}

@@ -141,17 +141,18 @@ public class Probe : Mono.Linker.Steps.IStep
 		}
 
 		[Fact]
-		public void PassesOverFilesThatAreNoAssemblyAndCopiesCoreAssemblies()
+		public void SearchesDirectoriesAndCopiesCoreAssemblies()
 		{
 			var linker = new Linker();
 			File.WriteAllText(Path.Combine(linker.Directory, "lib", "Lib.dll"), "not an assembly");
-			linker.Compile("real/Lib.dll", Lib);
-			linker.Compile("App.exe", App, "real/Lib.dll");
+			linker.Compile("real/Lib.dll", "namespace Lib { public class Foo { public void Keep(int a) {} } }");
+			linker.Compile("real/Lib.exe", Lib + " class P { static void Main() {} }");
+			linker.Compile("App.exe", App, "real/Lib.exe");
 
 			var result = linker.Link("--include-assembly=App.exe --search-directory=real --core-action=copy");
 
 			Assert.True(result.ExitCode == 0, result.Output);
-			Assert.NotNull(linker.Output("Lib.dll").MainModule.GetType("Lib.Foo"));
+			Assert.NotNull(linker.Output("Lib.exe").MainModule.GetType("Lib.Foo"));
 			Assert.Equal(File.ReadAllBytes(typeof(object).Assembly.Location), File.ReadAllBytes(Path.Combine(linker.Out, "mscorlib.dll")));
 		}
 	}
