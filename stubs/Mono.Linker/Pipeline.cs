@@ -17,12 +17,12 @@ namespace Mono.Linker
 
 		public void AddStepBefore(IStep target, IStep step)
 		{
-			_steps.Insert(IndexOf(_steps.IndexOf(target), target), step);
+			_steps.Insert(Found(_steps.IndexOf(target), target), step);
 		}
 
 		public void AddStepAfter(Type target, IStep step)
 		{
-			_steps.Insert(IndexOf(_steps.FindIndex(s => s.GetType() == target), target) + 1, step);
+			_steps.Insert(Found(_steps.FindIndex(s => s.GetType() == target), target) + 1, step);
 		}
 
 		public void RemoveStep(Type target)
@@ -41,7 +41,7 @@ namespace Mono.Linker
 				_steps[i].Process(context);
 		}
 
-		static int IndexOf(int index, object target)
+		static int Found(int index, object target)
 		{
 			if (index < 0)
 				throw new ArgumentException(string.Format("Step {0} is not in the pipeline", target));
