@@ -1,4 +1,3 @@
-using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Linker;
@@ -26,7 +25,7 @@ namespace AlreTro.Steps
 		{
 			var module = type.Scope as ModuleDefinition;
 			var name = module != null ? module.Assembly.Name.Name : type.Scope.Name;
-			return context.GetAssemblies().FirstOrDefault(a => a.Name.Name == name);
+			return (AssemblyDefinition)context.Resolver.AssemblyCache[name];
 		}
 
 		protected override void Process()

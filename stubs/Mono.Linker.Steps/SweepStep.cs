@@ -63,7 +63,7 @@ namespace Mono.Linker.Steps
 			var module = assembly.MainModule;
 			foreach (var reference in module.AssemblyReferences.ToArray())
 			{
-				var deleted = Context.GetAssemblies().FirstOrDefault(a => a.Name.Name == reference.Name);
+				var deleted = (AssemblyDefinition)Context.Resolver.AssemblyCache[reference.Name];
 				if (deleted == null || Annotations.GetAction(deleted) != AssemblyAction.Delete)
 					continue;
 
