@@ -106,12 +106,13 @@ namespace AlreTro
                     var symbolReader = new Mono.Cecil.Pdb.PdbReaderProvider().GetSymbolReader(assembly.MainModule, assembly.MainModule.FileName);
                     Annotations.AddSymbolReader(assembly, symbolReader, SymbolType.Pdb);
                     assembly.MainModule.ReadSymbols(symbolReader);
+                    return;
                 }
                 catch
                 {}
             }
 
-            // The MDB attempt runs on every platform, after any PDB attempt.
+            // The MDB attempt runs on every platform when no PDB symbols were read.
             try
             {
                 var symbolReader = new MdbReaderProvider ().GetSymbolReader(assembly.MainModule, assembly.MainModule.FileName);
