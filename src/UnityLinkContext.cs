@@ -43,7 +43,7 @@ namespace AlreTro
             // sets.
             _unresolvedTypes = new HashSet<TypeReference>(typeComparer);
             _unresolvedMethods = new HashSet<MethodReference>(methodComparer);
-            ((UnityAssemblyResolver)resolver).ReaderParameters = ReaderParameters;
+            resolver.ReaderParameters = ReaderParameters;
         }
 
         public WindowsRuntimeProjections WindowsRuntimeProjections

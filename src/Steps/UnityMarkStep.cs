@@ -176,15 +176,10 @@ namespace AlreTro.Steps
 				{
 					// Statics are inspectable if they belong to a projected runtime class, or stand-alone but not 
 					// for composition-related attributes, such as "static ComponentManifest GetManifest (Uri uri)".
+					// The attribute's first argument is taken to be the statics interface type.
 					var interfacesWithStatics = method.DeclaringType.CustomAttributes
 						.Where(ca => ca.AttributeType.FullName == "Windows.Foundation.Metadata.StaticAttribute")
-						.Select(ca =>
-						{
-							// The attribute's first argument is taken to be the statics interface
-							// type.
-							var arg = ca.ConstructorArguments[0];
-							return (TypeReference)arg.Value;
-						});
+						.Select(ca => (TypeReference)ca.ConstructorArguments[0].Value);
 
 					var methodsWithStatics = interfacesWithStatics
 						.Select(i => i.Resolve())
